@@ -65,32 +65,37 @@ namespace MQTT_VB6_Driver
 
         private int[] new_data = new int[RX_BUFFER_ANZ + 2]; //Binary flag for the receive message
 
+        private readonly object rx_lock = new object(); //Held by the receive thread and the COM caller alike
+
 
         public string MQTT_get_new_Message(ref string Topic)
         {
-            int read_pos;
-            read_pos = pos_read;
-            // A slot is only consumed when its flag is 1, so the reader never passes the writer;
-            // an empty buffer returns empty strings for both message and topic.
-            if (new_data[pos_read] == 1)
+            lock (rx_lock)
             {
-                pos_read++;
-
-                if (pos_read >= RX_BUFFER_ANZ)
+                int read_pos;
+                read_pos = pos_read;
+                // A slot is only consumed when its flag is 1, so the reader never passes the writer;
+                // an empty buffer returns empty strings for both message and topic.
+                if (new_data[pos_read] == 1)
                 {
-                    pos_read = 0;
-                }
+                    pos_read++;
 
-                // The flag is cleared after the index has moved on, so the slot can be reused by
-                // the writer.
-                new_data[read_pos] = 0;
-                Topic = ReceiveTopic[read_pos];
-                return ReceiveMessage[read_pos];
-            }
-            else
-            {
-                Topic = "";
-                return "";
+                    if (pos_read >= RX_BUFFER_ANZ)
+                    {
+                        pos_read = 0;
+                    }
+
+                    // The flag is cleared after the index has moved on, so the slot can be reused by
+                    // the writer.
+                    new_data[read_pos] = 0;
+                    Topic = ReceiveTopic[read_pos];
+                    return ReceiveMessage[read_pos];
+                }
+                else
+                {
+                    Topic = "";
+                    return "";
+                }
             }
         }
 
@@ -100,11 +105,11 @@ namespace MQTT_VB6_Driver
             int return_pos = 0;
             char[] return_chars = value.ToCharArray();
 
-            // Two characters make one byte; an odd-length string has its last character read past
-            // the end and throws IndexOutOfRangeException.
+            // Two characters make one byte; an odd-length string's last character has no partner
+            // and is left out.
             byte[] Payload = new byte[return_chars.Length / 2];
 
-            for (int c_pos = 0; c_pos < return_chars.Length; c_pos += 2)
+            for (int c_pos = 0; c_pos + 1 < return_chars.Length; c_pos += 2)
             {
                 // Convert.ToByte(char) throws OverflowException for a character code above 255.
                 byte left_byte = Convert.ToByte(return_chars[c_pos]);
@@ -195,21 +200,24 @@ namespace MQTT_VB6_Driver
         void client_MqttMsgPublishReceived(object sender, MqttMsgPublishEventArgs e)
         {
             // Runs on the client's receive thread while the COM caller polls MQTT_get_new_Message;
-            // the slots and flags are shared with no lock.
-            ReceiveMessage[pos_write] = ToString(e.Message);
-            ReceiveTopic[pos_write] = e.Topic;
-
-            // The flag is set after the message and topic are written, so a poll that sees 1 reads
-            // a filled slot. A slot not yet read is overwritten when more than 100 messages arrive
-            // between polls.
-            new_data[pos_write] = 1;
-            pos_write++;
-
-            // Wraps at 100, so the two spare array slots are never used; the reader wraps at the
-            // same bound.
-            if (pos_write >= RX_BUFFER_ANZ)
+            // both hold rx_lock, so neither sees the slots, flags and indexes half written.
+            lock (rx_lock)
             {
-                pos_write = 0;
+                ReceiveMessage[pos_write] = ToString(e.Message);
+                ReceiveTopic[pos_write] = e.Topic;
+
+                // The flag is set after the message and topic are written, so a poll that sees 1 reads
+                // a filled slot. A slot not yet read is overwritten when more than 100 messages arrive
+                // between polls.
+                new_data[pos_write] = 1;
+                pos_write++;
+
+                // Wraps at 100, so the two spare array slots are never used; the reader wraps at the
+                // same bound.
+                if (pos_write >= RX_BUFFER_ANZ)
+                {
+                    pos_write = 0;
+                }
             }
         }
 
