@@ -132,7 +132,6 @@ namespace MQTT_VB6_Driver
 
         public static byte[] StringToByteArray(string value)
         {
-            int return_pos = 0;
             char[] return_chars = value.ToCharArray();
             byte[] Payload = new byte[return_chars.Length];
 
