@@ -162,13 +162,13 @@ namespace MQTT_VB6_Driver
 
 
             string clientId = "mrs567";
-            string strValue = "mrs/test";
+            string topic = "mrs/test";
             
             // Server username & token
             client.Connect(clientId, USERNAME, TOKEN_HASH);
             
             // QoS 0 for the test topic.
-            client.Subscribe(new string[] { strValue }, new byte[] { 0 });
+            client.Subscribe(new string[] { topic }, new byte[] { 0 });
         }
 
 
